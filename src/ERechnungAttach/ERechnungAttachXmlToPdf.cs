@@ -1,0 +1,12 @@
+namespace ERechnungAttach
+{
+    class ERechnungAttachXmlToPdf
+    {
+        /// <summary>
+        /// Has an empty body and does nothing when called.
+        /// </summary>
+        public void test()
+        {
+        }
+    }
+}
