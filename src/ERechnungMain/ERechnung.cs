@@ -39,7 +39,7 @@ namespace ERechnungMain
             string rechnungsempfaengerReferenz, int bezahlArtCode, string GlaeubigerIDNummer, string mandatsreferenz, string faelligkeitsBeschreibung,
             string ibanKonto,
             DateTime? rechnungsDatum = null,
-            int waehrung = 47, int rechnungsArt = 22,
+            int waehrung = 47, int rechnungsArt = (int)InvoiceType.Invoice,
             string addressLine3Rechnungssteller = null,
             int laenderCodeRechnungsempfaenger = 56,
             string addressLine3Rechnungsempfaenger = null,
@@ -1338,6 +1338,8 @@ namespace ERechnungMain
             basisObjekt.AddTradePaymentTerms(paymentTermDescription, visitor.faelligkeitsDatum);
             basisObjekt.ReferenceOrderNo = properties.rechnungsempfaengerReferenz;
             basisObjekt.BusinessProcess = properties.processKontrolle;
+            foreach (string notiz in properties.notizen)
+                basisObjekt.AddNote(notiz);
 
             basisObjekt.SetSeller(
                                     properties.rechnungssteller.name,
