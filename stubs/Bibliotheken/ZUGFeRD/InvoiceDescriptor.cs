@@ -139,8 +139,8 @@ namespace s2industries.ZUGFeRD
                     debitorAccounts.Select(a => new XElement(Ram + "PayerPartyDebtorFinancialAccount", new XElement(Ram + "IBANID", a.Iban))),
                     creditorAccounts.Select(a => new XElement(Ram + "PayeePartyCreditorFinancialAccount", new XElement(Ram + "IBANID", a.Iban), Opt("AccountName", a.Name))),
                     creditorAccounts.Where(a => !string.IsNullOrEmpty(a.Bic)).Select(a => new XElement(Ram + "PayeeSpecifiedCreditorFinancialInstitution", new XElement(Ram + "BICID", a.Bic)))),
-                taxes.Select(TaxElement),
-                allowanceCharges.Select(a => AllowanceChargeElement(a.IsCharge, a.Basis, a.Actual, a.Percent, a.Reason, TaxElement(a.Tax))),
+                taxes.Select(t => TaxElement("ApplicableTradeTax", t)),
+                allowanceCharges.Select(a => AllowanceChargeElement(a.IsCharge, a.Basis, a.Actual, a.Percent, a.Reason, TaxElement("CategoryTradeTax", a.Tax))),
                 paymentTerms.Select(t => new XElement(Ram + "SpecifiedTradePaymentTerms", Opt("Description", t.Description),
                     t.Due.HasValue ? new XElement(Ram + "DueDateDateTime", Date(t.Due.Value)) : null, Opt("DirectDebitMandateID", mandateReference))),
                 new XElement(Ram + "SpecifiedTradeSettlementHeaderMonetarySummation",
@@ -175,7 +175,7 @@ namespace s2industries.ZUGFeRD
             new XElement(Ram + "SpecifiedLineTradeDelivery",
                 new XElement(Ram + "BilledQuantity", new XAttribute("unitCode", item.UnitCode.ToString()), Number(item.BilledQuantity))),
             new XElement(Ram + "SpecifiedLineTradeSettlement",
-                TaxElement(new TradeTax(null, item.TaxPercent, null, item.TaxType, item.TaxCategoryCode, item.TaxExemptionReason)),
+                TaxElement("ApplicableTradeTax", new TradeTax(null, item.TaxPercent, null, item.TaxType, item.TaxCategoryCode, item.TaxExemptionReason)),
                 item.BillingPeriodStart.HasValue || item.BillingPeriodEnd.HasValue
                     ? new XElement(Ram + "BillingSpecifiedPeriod",
                         item.BillingPeriodStart.HasValue ? new XElement(Ram + "StartDateTime", Date(item.BillingPeriodStart.Value)) : null,
@@ -201,7 +201,7 @@ namespace s2industries.ZUGFeRD
             party.TaxRegistrations.Select(t => new XElement(Ram + "SpecifiedTaxRegistration",
                 new XElement(Ram + "ID", new XAttribute("schemeID", t.Scheme.ToString()), t.No))));
 
-        private static XElement TaxElement(TradeTax tax) => new(Ram + (tax.Basis.HasValue ? "ApplicableTradeTax" : "CategoryTradeTax"),
+        private static XElement TaxElement(string name, TradeTax tax) => new(Ram + name,
             tax.Calculated.HasValue ? new XElement(Ram + "CalculatedAmount", Amount(tax.Calculated.Value)) : null,
             new XElement(Ram + "TypeCode", tax.Type.ToString()),
             Opt("ExemptionReason", tax.ExemptionReason),
