@@ -16,7 +16,7 @@ namespace ERechnungMain
 {
     public class ERechnung
     {
-        private const string defaultPathVorlage = "ERechnung\\pdfVorlagen";
+        private const string defaultPathVorlage = "ERechnung/pdfVorlagen";
         private const int FormatXRechnung = 1;
         private const int FormatZugferd = 2;
         private const int FormatPdfUndXml = 3;

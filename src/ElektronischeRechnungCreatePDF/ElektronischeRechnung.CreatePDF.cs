@@ -11,7 +11,7 @@ namespace ElektronischeRechnungCreatePDF
     class ERechnungCreatePDF
     {
         /// <summary>
-        /// Fills the client template {pfadVorlage}\{mandantenID}.html and renders it to an A4
+        /// Fills the client template {pfadVorlage}/{mandantenID}.html and renders it to an A4
         /// portrait PDF. Throws if the license key is empty or the template is missing. The
         /// returned stream is not rewound.
         /// </summary>
@@ -21,8 +21,7 @@ namespace ElektronischeRechnungCreatePDF
                 throw new Exception("Fehlender Lizenkey");
             GlobalProperties.LicenseKey = LicenseManager.licenseKeySelectPDF;
             string currentDirectory = Environment.CurrentDirectory;
-            // Joined with a backslash, so the path assumes Windows separators.
-            string templateFilePath = pfadVorlage + @"\" + mandantenID.ToString() + ".html";
+            string templateFilePath = Path.Combine(pfadVorlage, mandantenID.ToString() + ".html");
             string templateContent;
             if (File.Exists(templateFilePath))
             {
@@ -49,7 +48,7 @@ namespace ElektronischeRechnungCreatePDF
                     Artname = "Rechnung";
                     break;
             }
-            html.Replace("%BLLogoPath%", $@"{pfadVorlage}\711.jpg");
+            html.Replace("%BLLogoPath%", Path.Combine(pfadVorlage, "711.jpg"));
 
             html.Replace("%Betreffzeile%", $"{Artname} {rechnung.getRechnungsnummer()}");
             html.Replace("%Einleitung%", FormatMehrzeiligenText(rechnung.GetEinleitungstext()));
@@ -107,7 +106,7 @@ namespace ElektronischeRechnungCreatePDF
             converter.Options.PdfPageOrientation = PdfPageOrientation.Portrait;
 
             // Konvertieren
-            PdfDocument document = converter.ConvertHtmlString(html.ToString(), currentDirectory + @"\" + pfadVorlage + @"\");
+            PdfDocument document = converter.ConvertHtmlString(html.ToString(), Path.Combine(currentDirectory, pfadVorlage) + Path.DirectorySeparatorChar);
 
             MemoryStream stream = new MemoryStream();
             document.Save(stream);
