@@ -11,7 +11,9 @@ namespace ERechnungMain
             // The message is built before the client, and both are disposed after Send returns,
             // which also releases the attachment streams.
             using (MailMessage nachricht = ErstelleMailMessage(daten))
-            using (SmtpClient smtpClient = new SmtpClient("mail.example"))
+            // Host and port come from ERECHNUNG_SMTP_HOST and ERECHNUNG_SMTP_PORT when they are set.
+            using (SmtpClient smtpClient = new SmtpClient(Environment.GetEnvironmentVariable("ERECHNUNG_SMTP_HOST") ?? "mail.example",
+                int.Parse(Environment.GetEnvironmentVariable("ERECHNUNG_SMTP_PORT") ?? "25")))
             {
                 // Send fails unless the server accepts an encrypted connection.
                 smtpClient.EnableSsl = true;
