@@ -4,7 +4,7 @@
 using System.Data;
 using Npgsql;
 
-namespace SqlServerStandIn
+namespace HostStandIn
 {
     public sealed class SqlServerVerbindung : IDbConnection
     {

@@ -2,7 +2,7 @@
 // The functions, operators and the cast it relies on are in stubs/Datenbank/schema.sql.
 using System.Text.RegularExpressions;
 
-namespace SqlServerStandIn
+namespace HostStandIn
 {
     public static class TSql
     {
