@@ -1,5 +1,5 @@
 using BJ.DB;
-using SqlServerStandIn;
+using HostStandIn;
 
 namespace ERechnungTests;
 
@@ -39,4 +39,4 @@ public sealed class Datenbank : IDisposable
 }
 
 [CollectionDefinition(nameof(Datenbank))]
-public class DatenbankSammlung : ICollectionFixture<Datenbank> { }
+public class DatenbankSammlung : ICollectionFixture<Datenbank>, ICollectionFixture<Postfach> { }
