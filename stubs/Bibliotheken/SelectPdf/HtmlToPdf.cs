@@ -83,10 +83,11 @@ namespace SelectPdf
 
         private static string Escape(string text) => text.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
 
-        /// <summary>
-        /// WinAnsiEncoding: Latin-1 positions, the euro sign at 0x80, anything else as '?'.
-        /// </summary>
-        private static byte[] WinAnsi(string text) => text.Select(c => c == '€' ? (byte)0x80 : c <= 0xFF ? (byte)c : (byte)'?').ToArray();
+        // WinAnsiEncoding at 0x80..0x9F; the rest of it follows Latin-1.
+        private const string WinAnsi80 = "€\u0081‚ƒ„…†‡ˆ‰Š‹Œ\u008DŽ\u008F\u0090‘’“”•–—˜™š›œ\u009DžŸ";
+
+        private static byte[] WinAnsi(string text) =>
+            text.Select(c => WinAnsi80.IndexOf(c) is int i and >= 0 ? (byte)(0x80 + i) : c <= 0xFF ? (byte)c : (byte)'?').ToArray();
 
         private static byte[] SchreibePdf(List<byte[]> seiten)
         {
