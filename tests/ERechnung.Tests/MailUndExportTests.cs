@@ -145,4 +145,27 @@ public class MailUndExportTests(Datenbank db, Postfach postfach)
         Assert.Contains("10001", mail.HtmlBody);
         Assert.Throws<ArgumentException>(() => ERechnungExport.SendeBuchhaltungsMail(null, nummer, ""));
     }
+
+    [Fact]
+    public void Beliebige_Mail_mit_Kopie_und_Anhang()
+    {
+        ERechnungMailDaten daten = new()
+        {
+            An = ["kunde2@kunde.example"],
+            Cc = ["kopie@makler.example"],
+            Betreff = "Hinweis",
+            HtmlText = "<p>Ihr Vertrag</p>",
+            Anhaenge = [new ERechnungMailAnhang(Encoding.UTF8.GetBytes("a;b"), "liste.csv", "text/csv")]
+        };
+
+        ERechnung.SendeMail(daten);
+
+        MimeMessage mail = postfach.An("kunde2@kunde.example").Single();
+        Assert.Equal(("Hinweis", "<p>Ihr Vertrag</p>", "rechnungsversand@mailer.example", "kopie@makler.example"),
+            (mail.Subject, mail.HtmlBody, mail.From.Mailboxes.Single().Address, mail.Cc.Mailboxes.Single().Address));
+        Assert.Equal(("liste.csv", "a;b"), (((MimePart)mail.Attachments.Single()).FileName, Inhalt(mail.Attachments.Single())));
+
+        daten.Cc = ["keine Adresse"];
+        Assert.Throws<FormatException>(() => ERechnungMailVersand.ErstelleMailMessage(daten));
+    }
 }
