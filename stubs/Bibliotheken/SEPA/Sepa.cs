@@ -18,9 +18,9 @@ namespace SEPA
             IBAN = iban;
         }
 
-        public string Name { get; }
-        public string BIC { get; }
-        public string IBAN { get; }
+        internal string Name { get; }
+        internal string BIC { get; }
+        internal string IBAN { get; }
 
         /// <summary>
         /// A BIC has 8 or 11 characters: bank code, country code, location and an optional branch.
@@ -133,11 +133,11 @@ namespace SEPA.Transaktion.Ueberweisung
             Verwendungszweck = verwendungszweck;
         }
 
-        public string IBAN { get; }
-        public string Name { get; }
-        public decimal Betrag { get; }
-        public DateTime Ausfuehrung { get; }
-        public string Verwendungszweck { get; }
+        internal string IBAN { get; }
+        internal string Name { get; }
+        internal decimal Betrag { get; }
+        internal DateTime Ausfuehrung { get; }
+        internal string Verwendungszweck { get; }
     }
 }
 
@@ -157,13 +157,13 @@ namespace SEPA.Transaktion.Lastschrift
             GlaeubigerID = glaeubigerID;
         }
 
-        public string IBAN { get; }
-        public string Name { get; }
-        public DateTime Faelligkeit { get; }
-        public decimal Betrag { get; }
-        public string Verwendungszweck { get; }
-        public string Mandatsreferenz { get; }
-        public DateTime Mandatsdatum { get; }
-        public string GlaeubigerID { get; }
+        internal string IBAN { get; }
+        internal string Name { get; }
+        internal DateTime Faelligkeit { get; }
+        internal decimal Betrag { get; }
+        internal string Verwendungszweck { get; }
+        internal string Mandatsreferenz { get; }
+        internal DateTime Mandatsdatum { get; }
+        internal string GlaeubigerID { get; }
     }
 }

@@ -36,9 +36,9 @@ namespace s2industries.ZUGFeRD
         private string paymentInformation, creditorReference, mandateReference;
         private decimal?[] totals = new decimal?[9];
 
-        public string InvoiceNo { get; set; }
-        public DateTime InvoiceDate { get; set; }
-        public CurrencyCodes Currency { get; set; }
+        internal string InvoiceNo { get; set; }
+        internal DateTime InvoiceDate { get; set; }
+        internal CurrencyCodes Currency { get; set; }
         public InvoiceType Type { get; set; } = InvoiceType.Invoice;
         public string ReferenceOrderNo { get; set; }
         public string BusinessProcess { get; set; }
@@ -229,18 +229,18 @@ namespace s2industries.ZUGFeRD
         internal sealed record Allowance(decimal Basis, decimal Actual, decimal? Percent, string Reason);
         internal readonly List<Allowance> Allowances = new();
 
-        public string LineID { get; set; }
-        public string Name { get; set; }
-        public string Description { get; set; }
-        public decimal? NetUnitPrice { get; set; }
-        public QuantityCodes UnitCode { get; set; }
-        public decimal BilledQuantity { get; set; }
-        public decimal? LineTotalAmount { get; set; }
-        public TaxTypes TaxType { get; set; }
-        public TaxCategoryCodes TaxCategoryCode { get; set; }
-        public decimal TaxPercent { get; set; }
-        public DateTime? BillingPeriodStart { get; set; }
-        public DateTime? BillingPeriodEnd { get; set; }
+        internal string LineID { get; set; }
+        internal string Name { get; set; }
+        internal string Description { get; set; }
+        internal decimal? NetUnitPrice { get; set; }
+        internal QuantityCodes UnitCode { get; set; }
+        internal decimal BilledQuantity { get; set; }
+        internal decimal? LineTotalAmount { get; set; }
+        internal TaxTypes TaxType { get; set; }
+        internal TaxCategoryCodes TaxCategoryCode { get; set; }
+        internal decimal TaxPercent { get; set; }
+        internal DateTime? BillingPeriodStart { get; set; }
+        internal DateTime? BillingPeriodEnd { get; set; }
         public string TaxExemptionReason { get; set; }
 
         public void AddSpecifiedTradeAllowance(CurrencyCodes currency, decimal basisAmount, decimal actualAmount, decimal? chargePercentage, string reason) =>
