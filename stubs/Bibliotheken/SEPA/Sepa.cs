@@ -9,29 +9,15 @@ using SEPA.Transaktion.Ueberweisung;
 
 namespace SEPA
 {
-    public abstract class Bankverbindung
+    public abstract record Bankverbindung(string Name, string BIC, string IBAN)
     {
-        protected Bankverbindung(string name, string bic, string iban)
-        {
-            Name = name;
-            BIC = bic;
-            IBAN = iban;
-        }
-
-        internal string Name { get; }
-        internal string BIC { get; }
-        internal string IBAN { get; }
-
         /// <summary>
         /// A BIC has 8 or 11 characters: bank code, country code, location and an optional branch.
         /// </summary>
         public static bool ValBIC(string bic) => bic != null && Regex.IsMatch(bic, "^[A-Z]{6}[A-Z0-9]{2}([A-Z0-9]{3})?$");
     }
 
-    public sealed class BankverbindungAbsender : Bankverbindung
-    {
-        public BankverbindungAbsender(string name, string bic, string iban) : base(name, bic, iban) { }
-    }
+    public sealed record BankverbindungAbsender(string Name, string BIC, string IBAN) : Bankverbindung(Name, BIC, IBAN);
 
     public static class Sepa
     {
@@ -122,48 +108,11 @@ namespace SEPA
 
 namespace SEPA.Transaktion.Ueberweisung
 {
-    public sealed class Ueberweisung
-    {
-        public Ueberweisung(string iban, string name, decimal betrag, DateTime ausfuehrung, string verwendungszweck)
-        {
-            IBAN = iban;
-            Name = name;
-            Betrag = betrag;
-            Ausfuehrung = ausfuehrung;
-            Verwendungszweck = verwendungszweck;
-        }
-
-        internal string IBAN { get; }
-        internal string Name { get; }
-        internal decimal Betrag { get; }
-        internal DateTime Ausfuehrung { get; }
-        internal string Verwendungszweck { get; }
-    }
+    public sealed record Ueberweisung(string IBAN, string Name, decimal Betrag, DateTime Ausfuehrung, string Verwendungszweck);
 }
 
 namespace SEPA.Transaktion.Lastschrift
 {
-    public sealed class Lastschrift
-    {
-        public Lastschrift(string iban, string name, DateTime faelligkeit, decimal betrag, string verwendungszweck, string mandatsreferenz, DateTime mandatsdatum, string glaeubigerID)
-        {
-            IBAN = iban;
-            Name = name;
-            Faelligkeit = faelligkeit;
-            Betrag = betrag;
-            Verwendungszweck = verwendungszweck;
-            Mandatsreferenz = mandatsreferenz;
-            Mandatsdatum = mandatsdatum;
-            GlaeubigerID = glaeubigerID;
-        }
-
-        internal string IBAN { get; }
-        internal string Name { get; }
-        internal DateTime Faelligkeit { get; }
-        internal decimal Betrag { get; }
-        internal string Verwendungszweck { get; }
-        internal string Mandatsreferenz { get; }
-        internal DateTime Mandatsdatum { get; }
-        internal string GlaeubigerID { get; }
-    }
+    public sealed record Lastschrift(string IBAN, string Name, DateTime Faelligkeit, decimal Betrag, string Verwendungszweck,
+        string Mandatsreferenz, DateTime Mandatsdatum, string GlaeubigerID);
 }
