@@ -497,7 +497,8 @@ namespace ERechnungMain
         JOIN UserRollen ur ON ur.Mandanten = @MandantenID
           AND ur.Rollentypen = 28
           AND ur.Usernamen = @UserID
-        WHERE v.ID = @VertragsID";
+        WHERE v.ID = @VertragsID
+          AND v.Mandanten = @MandantenID";
 
             DataTable vertragDaten = Conn.Fill(strVertrag,
                 "@VertragsID", vertragsID,

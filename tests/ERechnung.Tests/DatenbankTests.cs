@@ -82,7 +82,7 @@ public class DatenbankTests(Datenbank db)
     [InlineData(16, 711, "", -30, 711, "fehlt die Mandatsreferenz")]
     public void Unbrauchbares_SEPA_Mandat_wird_gemeldet(int sepaID, int? mandant, string referenz, int? gueltigInTagen, int aussteller, string fehler)
     {
-        db.Conn.ExecuteEx("INSERT INTO Mandanten (ID, Nummer, Name) SELECT 712, 'ZW', 'Zweigstelle' WHERE NOT EXISTS (SELECT 1 FROM Mandanten WHERE ID = 712)");
+        Zweigstelle();
         if (sepaID != 999)
             db.Conn.ExecuteEx("INSERT INTO SepaMandat (ID, Mandanten, Konto, Mandatsreferenz, MandatsreferenzSeit) VALUES (@ID, @Mandant, 99, @Referenz, @Seit)",
                 "@ID", sepaID, "@Mandant", mandant, "@Referenz", referenz, "@Seit", gueltigInTagen.HasValue ? DateTime.Now.AddDays(gueltigInTagen.Value) : null);
@@ -175,5 +175,12 @@ public class DatenbankTests(Datenbank db)
 
         Assert.Equal((100.00m, 119.00m), (Gespeichert("BL-2026-05-06-101")["Netto"], Gespeichert("BL-2026-05-06-101")["Brutto"]));
         Assert.Null(ERechnung.GetRechnungAlsVorlageVonVertrag(db.Conn, 501, 711, 6));
+
+        Zweigstelle();
+        db.Conn.ExecuteEx("INSERT INTO Vertraege (ID, Mandanten, Kunden, Produkte, Gesellschaften, Beitrag, Beginndatum) VALUES (502, 712, 1001, 1, 1, 119.00, '2020-03-15')");
+        Assert.Null(ERechnung.GetRechnungAlsVorlageVonVertrag(db.Conn, 502, 711, 5));
     }
+
+    private void Zweigstelle() =>
+        db.Conn.ExecuteEx("INSERT INTO Mandanten (ID, Nummer, Name) SELECT 712, 'ZW', 'Zweigstelle' WHERE NOT EXISTS (SELECT 1 FROM Mandanten WHERE ID = 712)");
 }
