@@ -340,9 +340,9 @@ namespace ERechnungPartein
 
             DataTable dt = new DataTable("PersonCheck");
             dt = Conn.Fill(query);
-            // The cast to long requires the column to come back as bigint. A missing mandate row
-            // makes Rows[0] throw, because this runs before any row check.
-            if ((long)dt.Rows[0]["Person"] < 0)
+            // Convert accepts any integer or numeric column type. A missing mandate row makes
+            // Rows[0] throw, because this runs before any row check.
+            if (Convert.ToInt64(dt.Rows[0]["Person"]) < 0)
                 return false;
             return true;
         }

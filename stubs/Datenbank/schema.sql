@@ -48,7 +48,7 @@ CREATE TABLE Kunden (ID numeric PRIMARY KEY, Nummer text, Vorname text, Name tex
   Strasse text, Hausnummer text, AdressZusatz text, Person integer);
 CREATE TABLE KundenPersonen (ID serial PRIMARY KEY, KundenID numeric, PersonID integer, Typ text);
 CREATE TABLE KUKommunikation (ID serial PRIMARY KEY, Kunden numeric, Person integer, Art text, Nummer text);
-CREATE TABLE KUBankverbindung (ID integer PRIMARY KEY, Kunden numeric, Person bigint, Kreditinstitut text, BIC text, IBAN text, Kontoinhaber text);
+CREATE TABLE KUBankverbindung (ID integer PRIMARY KEY, Kunden numeric, Person integer, Kreditinstitut text, BIC text, IBAN text, Kontoinhaber text);
 CREATE TABLE Firmendetails (ID serial PRIMARY KEY, Kunden numeric, revDebitorenkonto text);
 CREATE TABLE SepaMandat (ID integer PRIMARY KEY, Mandanten numeric, Konto integer, Mandatsreferenz text, MandatsreferenzSeit timestamp);
 CREATE TABLE Mitarbeiter (ID integer PRIMARY KEY, Person integer, Postleitzahl text, Ort text, Strasse text, Hausnummer text, Zusatz text, Datev text);
