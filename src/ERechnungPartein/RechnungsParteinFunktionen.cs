@@ -69,7 +69,7 @@ namespace ERechnungPartein
 	            JOIN Person p ON kub.Person = p.ID
 	            JOIN KundenPersonen kp ON kp.PersonID = p.ID
 	            JOIN Kunden k ON kub.Kunden = k.ID
-	            JOIN KUKommunikation kuk ON p.ID = kuk.Person 
+	            LEFT JOIN KUKommunikation kuk ON p.ID = kuk.Person 
 		            AND kuk.Art LIKE '%E-Mail%' -- TODO: alle arten von emails?
 	            WHERE sepa.ID = {SepaID};";
 
@@ -154,10 +154,9 @@ namespace ERechnungPartein
                 }
                 else
                 {
-                    // Unlike the person branch, Rows[0] is read without a row check and throws if
-                    // the query returns nothing.
                     rechnungsEmpfaengerDt = Conn.Fill(checkRechnungsEmpfaengerMitSepaMandat);
-                    rechnungsParteien.kundenID = (decimal?)rechnungsEmpfaengerDt.Rows[0]["KID"];
+                    if (rechnungsEmpfaengerDt.Rows.Count > 0)
+                        rechnungsParteien.kundenID = (decimal?)rechnungsEmpfaengerDt.Rows[0]["KID"];
                 }
             }
             else

@@ -110,6 +110,7 @@ namespace ElektronischeRechnungCreatePDF
 
             MemoryStream stream = new MemoryStream();
             document.Save(stream);
+            document.Close();
             return stream;
         }
 

@@ -94,6 +94,21 @@ public class DatenbankTests(Datenbank db)
     }
 
     [Fact]
+    public void SEPA_Mandat_ohne_EMail_der_Person_oder_ohne_Kunden()
+    {
+        db.Conn.ExecuteEx("INSERT INTO Person VALUES (3, 'Anna', 'Kunde', 1)");
+        db.Conn.ExecuteEx("INSERT INTO KundenPersonen (KundenID, PersonID, Typ) VALUES (1001, 3, 'Haushalt')");
+        db.Conn.ExecuteEx("INSERT INTO KUBankverbindung (ID, Kunden, Person) VALUES (3, 1001, 3), (4, 9999, NULL)");
+        db.Conn.ExecuteEx("INSERT INTO SepaMandat VALUES (3, 711, 3, 'M-3', '2023-01-01'), (4, 711, 4, 'M-4', '2023-01-01')");
+
+        RechnungsParteien ohneEMail = RechnungsParteinFunktionen.GetRechnungsPartein(db.Conn, 711, SepaID: 3);
+        Assert.Equal(("Anna Kunde", "", 1001m), (ohneEMail.rechnungsempfaenger.name, ohneEMail.eAdresseRechnungsempfaenger.adresse, ohneEMail.kundenID));
+
+        RechnungsParteien ohneKunden = RechnungsParteinFunktionen.GetRechnungsPartein(db.Conn, 711, SepaID: 4);
+        Assert.Equal((null, null, 4m), (ohneKunden.rechnungsempfaenger.name, ohneKunden.kundenID, ohneKunden.sepaMandatsID));
+    }
+
+    [Fact]
     public void Bankkonto_des_Mandanten_oder_des_SEPA_Mandats()
     {
         BankKonto mandant = ERechnung.GetBankKonto(db.Conn, 711, false);

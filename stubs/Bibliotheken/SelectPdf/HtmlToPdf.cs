@@ -129,10 +129,13 @@ namespace SelectPdf
 
     public class PdfDocument
     {
-        private readonly byte[] inhalt;
+        private byte[] inhalt;
 
         internal PdfDocument(byte[] inhalt) => this.inhalt = inhalt;
 
         public void Save(Stream stream) => stream.Write(inhalt);
+
+        // Releases the rendered document; it cannot be saved afterwards.
+        public void Close() => inhalt = null;
     }
 }
