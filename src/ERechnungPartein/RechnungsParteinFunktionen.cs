@@ -2,6 +2,7 @@ using System;
 using BJ.DB;
 using ERechnungDto;
 using System.Data;
+using s2industries.ZUGFeRD;
 
 namespace ERechnungPartein
 {
@@ -260,12 +261,12 @@ namespace ERechnungPartein
             rechnungsParteien.kontaktRechnungssteller.telefonnummer = stellerDt.Rows[0]["Telefon"].ToString();
             rechnungsParteien.kontaktRechnungssteller.emailAdresse = stellerDt.Rows[0]["EMail"].ToString();
             rechnungsParteien.eAdresseRechnungssteller.adresse = stellerDt.Rows[0]["EMail"].ToString();
-            // The type code is always 0 here. The VAT ID column is always NULL in the query, so
-            // umsatzsteuerIdRechnungssteller ends up as an empty string.
+            // The type code is always FC (tax number) here. The VAT ID column is always NULL in the
+            // query, so umsatzsteuerIdRechnungssteller ends up as an empty string.
             rechnungsParteien.steuerRegistrierungRechnungssteller = new SteuerRegistrierung
             {
                 steuerNummer = stellerDt.Rows[0]["Steuernummer"].ToString()?.Trim(),
-                steuerTypCode = 0
+                steuerTypCode = (int)TaxRegistrationSchemeID.FC
             };
             rechnungsParteien.umsatzsteuerIdRechnungssteller = stellerDt.Rows[0]["UmsatzsteuerID"].ToString()?.Trim();
         }
