@@ -367,7 +367,6 @@ namespace ERechnungMain
 
         public static ERechnungProperties GetRechnung(string rechnungsnummer)
         {
-            String rechnungsdatenaenderbar = "";
             return new ERechnungProperties();
         }
 
@@ -955,7 +954,7 @@ namespace ERechnungMain
 	          FROM SepaMandat sepa
 	          JOIN KUBankverbindung kub ON kub.ID = sepa.Konto
 	          WHERE sepa.ID = @ID;";
-            DataTable data = new DataTable("Bankkonto");
+            DataTable data;
             if (!isLastschrift)
                 data = Conn.Fill(strBank, "@ID", ID);
             else
@@ -1390,7 +1389,7 @@ namespace ERechnungMain
                                                 description: rechnungeintrag.beschreibung,
                                                 grossUnitPrice: null,
                                                 billedQuantity: rechnungeintrag.inRechnungGestelleMenge,
-                                                lineTotalAmount: (decimal?)rechnungeintrag.rechnungspositionsTotale,
+                                                lineTotalAmount: rechnungeintrag.rechnungspositionsTotale,
                                                 taxType: (TaxTypes?)rechnungeintrag.steuerTypCode,
                                                 categoryCode: (TaxCategoryCodes?)rechnungeintrag.steuerKategorieCode,
                                                 taxPercent: rechnungeintrag.umsatzsteuerSatz,
@@ -1571,10 +1570,9 @@ namespace ERechnungMain
 
         public void SaveZugferdToDatabase(IDbConnection Conn, string pathVorlage = defaultPathVorlage)
         {
-            // One trailing slash or backslash is removed from the template path. The inner length
-            // check is always true once the outer check passed.
+            // One trailing slash or backslash is removed from the template path.
             if (pathVorlage.Length > 0 && (pathVorlage[pathVorlage.Length - 1] == '/' || pathVorlage[pathVorlage.Length - 1] == '\\'))
-                pathVorlage = pathVorlage.Length - 1 > -1 ? pathVorlage.Substring(0, pathVorlage.Length - 1) : pathVorlage;
+                pathVorlage = pathVorlage.Substring(0, pathVorlage.Length - 1);
             (InvoiceDescriptor basisObjekt, MemoryStream mstreamXML, MemoryStream mstreamPdf) = erstellenRechnungsPdf(pathVorlage);
 
             // The XML is embedded into the rendered PDF. The XML stream is also stored separately.
@@ -1587,7 +1585,7 @@ namespace ERechnungMain
         public void SavePdfAndXmlToDatabase(IDbConnection Conn, string pathVorlage = defaultPathVorlage)
         {
             if (pathVorlage.Length > 0 && (pathVorlage[pathVorlage.Length - 1] == '/' || pathVorlage[pathVorlage.Length - 1] == '\\'))
-                pathVorlage = pathVorlage.Length - 1 > -1 ? pathVorlage.Substring(0, pathVorlage.Length - 1) : pathVorlage;
+                pathVorlage = pathVorlage.Substring(0, pathVorlage.Length - 1);
             (InvoiceDescriptor basisObjekt, MemoryStream mstreamXML, MemoryStream mstreamPdf) = erstellenRechnungsPdf(pathVorlage);
             byte[] pdfData = mstreamPdf.ToArray();
             mstreamPdf.Close();

@@ -145,7 +145,7 @@ namespace ERechnungPartein
             if (KID < 0 && MiID < 0 && MaID < 0 && SepaID < 0)
                 return rechnungsParteien;
 
-            var rechnungsEmpfaengerDt = new DataTable("Empfänger");
+            DataTable rechnungsEmpfaengerDt;
             if(SepaID >= 0) {
                 // Empfaenger von SepaID
                 if(PersonOderKundenIDVonSepaID(Conn, SepaID)){
@@ -338,8 +338,7 @@ namespace ERechnungPartein
 	                      LEFT JOIN KUBankverbindung kub ON sepa.Konto = kub.ID
 	                      WHERE sepa.ID = {ID}";
 
-            DataTable dt = new DataTable("PersonCheck");
-            dt = Conn.Fill(query);
+            DataTable dt = Conn.Fill(query);
             // Convert accepts any integer or numeric column type. A missing mandate row makes
             // Rows[0] throw, because this runs before any row check.
             if (Convert.ToInt64(dt.Rows[0]["Person"]) < 0)
