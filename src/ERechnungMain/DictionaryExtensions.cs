@@ -6,10 +6,10 @@ namespace ERechnungMain;
 public static class DictionaryExtensions
 {
     /// <summary>
-    /// Creates the list on first use of a (Kst, usSteuer) key, then appends, so entries sharing a
+    /// Creates the list on first use of a (kategorie, satz) key, then appends, so entries sharing a
     /// key keep their insertion order.
     /// </summary>
-    public static void AddOrUpdate(this Dictionary<(int Kst, decimal usSteuer), List<ERechnungDto.Rechnungsposition>> targetDictionary, (int Kst, decimal usSteuer) key, ERechnungDto.Rechnungsposition entry)
+    public static void AddOrUpdate(this Dictionary<(int kategorie, decimal satz), List<ERechnungDto.Rechnungsposition>> targetDictionary, (int kategorie, decimal satz) key, ERechnungDto.Rechnungsposition entry)
     {
         if (!targetDictionary.ContainsKey(key))
         {

@@ -1028,12 +1028,12 @@ namespace ERechnungMain
         /// <returns>Name, optionale Zusatzzeile, Straße sowie Postleitzahl und Stadt des Rechnungsempfängers, HTML-kodiert und durch Zeilenumbrüche getrennt.</returns>
         public string GetRechnungsempfaengerMitAdresse()
         {
-            Partei rs = properties.rechnungsempfaenger;
-            List<string> zeilen = new List<string>(1) { rs.name };
-            if (!string.IsNullOrWhiteSpace(rs.extraAdresszeile))
-                zeilen.Add(rs.extraAdresszeile);
-            zeilen.Add(rs.strasse);
-            zeilen.Add(rs.postleitzahl + " " + rs.stadt);
+            Partei empfaenger = properties.rechnungsempfaenger;
+            List<string> zeilen = new List<string>(1) { empfaenger.name };
+            if (!string.IsNullOrWhiteSpace(empfaenger.extraAdresszeile))
+                zeilen.Add(empfaenger.extraAdresszeile);
+            zeilen.Add(empfaenger.strasse);
+            zeilen.Add(empfaenger.postleitzahl + " " + empfaenger.stadt);
             return string.Join(" <br/>", zeilen.Select(WebUtility.HtmlEncode));
         }
 
@@ -1183,19 +1183,19 @@ namespace ERechnungMain
         {
             // Tax amounts are summed per rate. Categories with the same rate, for example several
             // 0% groups, are merged.
-            Dictionary<decimal, decimal> key2proz = new Dictionary<decimal, decimal>();
-            foreach (Steuer rechEntry in properties.umsatzsteuerInformationen)
+            Dictionary<decimal, decimal> steuerJeSatz = new Dictionary<decimal, decimal>();
+            foreach (Steuer eintrag in properties.umsatzsteuerInformationen)
             {
-                if (key2proz.ContainsKey(rechEntry.prozentsatz))
+                if (steuerJeSatz.ContainsKey(eintrag.prozentsatz))
                 {
-                    key2proz[rechEntry.prozentsatz] += rechEntry.betrag;
+                    steuerJeSatz[eintrag.prozentsatz] += eintrag.betrag;
                 }
                 else
                 {
-                    key2proz.Add(rechEntry.prozentsatz, rechEntry.betrag);
+                    steuerJeSatz.Add(eintrag.prozentsatz, eintrag.betrag);
                 }
             }
-            return key2proz;
+            return steuerJeSatz;
         }
 
         /// <summary>
@@ -1329,13 +1329,13 @@ namespace ERechnungMain
                         properties.rechnungsinformationen.rechnungsNummer, properties.rechnungsinformationen.rechnungsDatum, (CurrencyCodes)properties.rechnungsinformationen.waehrung, "");
 
             basisObjekt.Type = (InvoiceType)properties.rechnungsinformationen.rechnungsArt;
-            Rechnungsinformationen visitor = properties.rechnungsinformationen;
+            Rechnungsinformationen informationen = properties.rechnungsinformationen;
             // A non-empty description wins. Otherwise faelligkeitsDatum must be set, which
             // PruefeKopfdaten guarantees when the description is missing.
-            string paymentTermDescription = !string.IsNullOrWhiteSpace(visitor.faelligkeitsBeschreibung)
-                ? visitor.faelligkeitsBeschreibung
-                : "Zahlbar bis " + visitor.faelligkeitsDatum.Value.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
-            basisObjekt.AddTradePaymentTerms(paymentTermDescription, visitor.faelligkeitsDatum);
+            string paymentTermDescription = !string.IsNullOrWhiteSpace(informationen.faelligkeitsBeschreibung)
+                ? informationen.faelligkeitsBeschreibung
+                : "Zahlbar bis " + informationen.faelligkeitsDatum.Value.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            basisObjekt.AddTradePaymentTerms(paymentTermDescription, informationen.faelligkeitsDatum);
             basisObjekt.ReferenceOrderNo = properties.rechnungsempfaengerReferenz;
             basisObjekt.BusinessProcess = properties.processKontrolle;
             foreach (string notiz in properties.notizen)
@@ -1383,7 +1383,7 @@ namespace ERechnungMain
 
             foreach (Rechnungsposition rechnungeintrag in properties.listeRechnungsPositionen)
             {
-                TradeLineItem temporaryItem = basisObjekt.AddTradeLineItem(name: rechnungeintrag.name,
+                TradeLineItem tradeLineItem = basisObjekt.AddTradeLineItem(name: rechnungeintrag.name,
                                                 netUnitPrice: rechnungeintrag.nettoEinheitsPreis,
                                                 unitCode: (QuantityCodes)rechnungeintrag.einheitsCode,
                                                 description: rechnungeintrag.beschreibung,
@@ -1399,7 +1399,7 @@ namespace ERechnungMain
                 // amount comes from the same helper that produced the line net, so basis minus
                 // allowance matches rechnungspositionsTotale.
                 if (rechnungeintrag.nachlassProzent != 0 && !String.IsNullOrEmpty(rechnungeintrag.nachlassBegruendung))
-                    temporaryItem.AddSpecifiedTradeAllowance(
+                    tradeLineItem.AddSpecifiedTradeAllowance(
                                                             (CurrencyCodes)properties.rechnungsinformationen.waehrung,
                                                             Rechnungsbetraege.Runden(rechnungeintrag.inRechnungGestelleMenge * rechnungeintrag.nettoEinheitsPreis),
                                                             Rechnungsbetraege.PositionsNachlass(rechnungeintrag.inRechnungGestelleMenge, rechnungeintrag.nettoEinheitsPreis, rechnungeintrag.nachlassProzent),
@@ -1407,7 +1407,7 @@ namespace ERechnungMain
                                                             rechnungeintrag.nachlassBegruendung);
 
                 if (rechnungeintrag.umsatzsteuerSatz == 0)
-                    temporaryItem.TaxExemptionReason = ResolveUStBefreiungsgrund(rechnungeintrag.umsatzsteuerbefreiungsgrund, true);
+                    tradeLineItem.TaxExemptionReason = ResolveUStBefreiungsgrund(rechnungeintrag.umsatzsteuerbefreiungsgrund, true);
             }
 
             foreach (Steuer eintrag in properties.umsatzsteuerInformationen)
